@@ -40,7 +40,7 @@ namespace Fractalus
         /// When MatrixTransform is null, a screen-space projection is built from the viewport size
         /// at construction time, so a later viewport change is not picked up.
         /// </summary>
-        public EffectRenderer(Game game, string ShaderEffectLocation, SpriteBatch SpriteBatch, BlendState BlendState, SamplerState SamplerState, Matrix? MatrixTransform, Color? ClearColour) :
+        public EffectRenderer(Game game, string ShaderEffectLocation, SpriteBatch SpriteBatch, BlendState BlendState, SamplerState SamplerState, Matrix? MatrixTransform, Color? ClearColour = null) :
             base(game)
         {
             if (MatrixTransform == null)

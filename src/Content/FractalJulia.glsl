@@ -1,0 +1,45 @@
+// The Julia set of CCoord: z <- z^ZPower + CCoord, from z at the pixel's point. A point's colour
+// is how fast it escapes, times Colour and ColourScale; points that stay bounded are black.
+#ifdef GL_ES
+precision highp float;
+precision mediump int;
+#endif
+
+uniform vec4 ps_uniforms_vec4[7];
+#define CCoord ps_uniforms_vec4[6].xy
+#define ZPower ps_uniforms_vec4[0].x
+#define Pan ps_uniforms_vec4[1].xy
+#define Zoom ps_uniforms_vec4[2].x
+#define Aspect ps_uniforms_vec4[3].x
+#define Colour ps_uniforms_vec4[4].xyz
+#define ColourScale ps_uniforms_vec4[5].xyz
+
+varying vec4 vTexCoord0;
+
+const int MaxIterations = 64;
+
+vec2 ComplexPower(vec2 z, float p)
+{
+    if (p == 2.0)
+        return vec2(z.x * z.x - z.y * z.y, 2.0 * z.x * z.y);
+    float r = length(z);
+    if (r == 0.0)
+        return vec2(0.0);
+    float a = atan(z.y, z.x) * p;
+    return pow(r, p) * vec2(cos(a), sin(a));
+}
+
+void main()
+{
+    // The screen spans Zoom across, centred on -Pan; Aspect is height over width.
+    vec2 z = (vTexCoord0.xy - 0.5) * vec2(1.0, Aspect) * Zoom - Pan;
+    int i;
+    for (i = 0; i < MaxIterations; i++)
+    {
+        z = ComplexPower(z, ZPower) + CCoord;
+        if (dot(z, z) > 4.0)
+            break;
+    }
+    float Escape = i == MaxIterations ? 0.0 : float(i) / float(MaxIterations);
+    gl_FragColor = vec4(Escape * Colour * ColourScale, 1.0);
+}
