@@ -1,0 +1,154 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.InteropServices;
+using Fractalus;
+using Microsoft.Xna.Framework;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Fractalus.Tests
+{
+    /// <summary>SDL's virtual game controller: the buttons and axes in the order of its mapping.</summary>
+    public enum Pad { A, B, X, Y, Back, Guide, Start, LeftStick, RightStick, LeftShoulder, RightShoulder, DPadUp, DPadDown, DPadLeft, DPadRight }
+    public enum Axis { LeftX, LeftY, RightX, RightY, LeftTrigger, RightTrigger }
+
+    /// <summary>
+    /// Runs the real FractalusGame (under the display that ./run.sh gives) and a script beside it.
+    /// The script runs after each drawn frame, once the game has drawn to the back buffer: it
+    /// yields a number of frames to wait, or another script to run first. Keys go to the window
+    /// through xdotool; the gamepad is SDL's virtual game controller.
+    /// </summary>
+    public class Harness : DrawableGameComponent
+    {
+        const string Sdl = "libSDL2-2.0.so.0";
+        [DllImport(Sdl)] static extern int SDL_JoystickAttachVirtual(int type, int axes, int buttons, int hats);
+        [DllImport(Sdl)] static extern Guid SDL_JoystickGetDeviceGUID(int index);
+        [DllImport(Sdl)] static extern void SDL_JoystickGetGUIDString(Guid guid, byte[] text, int length);
+        [DllImport(Sdl)] static extern int SDL_GameControllerAddMapping(string mapping);
+        [DllImport(Sdl)] static extern IntPtr SDL_JoystickOpen(int index);
+        [DllImport(Sdl)] static extern int SDL_JoystickSetVirtualButton(IntPtr joystick, int button, byte value);
+        [DllImport(Sdl)] static extern int SDL_JoystickSetVirtualAxis(IntPtr joystick, int axis, short value);
+
+        public readonly FractalusGame Fractalus;
+        readonly Stack<IEnumerator<object>> _Scripts = new Stack<IEnumerator<object>>();
+        readonly IntPtr _Joystick;
+        int _Wait, _Frames;
+        string _Window;
+
+        Harness(FractalusGame game) : base(game)
+        {
+            Fractalus = game;
+            int Index = SDL_JoystickAttachVirtual(2, 6, 15, 0);
+            byte[] Guid = new byte[33];
+            SDL_JoystickGetGUIDString(SDL_JoystickGetDeviceGUID(Index), Guid, Guid.Length);
+            SDL_GameControllerAddMapping(System.Text.Encoding.ASCII.GetString(Guid, 0, 32) + ",Virtual Pad,a:b0,b:b1,x:b2,y:b3,back:b4,guide:b5,start:b6,leftstick:b7,rightstick:b8,leftshoulder:b9,rightshoulder:b10,dpup:b11,dpdown:b12,dpleft:b13,dpright:b14,leftx:a0,lefty:a1,rightx:a2,righty:a3,lefttrigger:a4,righttrigger:a5,");
+            _Joystick = SDL_JoystickOpen(Index);
+        }
+
+        /// <summary>Runs a game until the script ends; the script's failures fail the test.</summary>
+        public static void Play(Func<Harness, IEnumerable<object>> script)
+        {
+            using (var Game = new FractalusGame())
+            {
+                // One Update a frame, so that a key held for a frame acts once.
+                Game.IsFixedTimeStep = false;
+                var Harness = new Harness(Game);
+                Harness._Scripts.Push(script(Harness).GetEnumerator());
+                Game.Components.Add(Harness);
+                Game.Run();
+            }
+        }
+
+        public override void Draw(GameTime gameTime)
+        {
+            if (++_Frames > 3000)
+                throw new TimeoutException("The script ran for 3000 frames.");
+            for (; _Wait <= 0 && _Scripts.Count > 0;)
+            {
+                if (!_Scripts.Peek().MoveNext())
+                    _Scripts.Pop();
+                else if (_Scripts.Peek().Current is int Frames)
+                    _Wait = Frames;
+                else
+                    _Scripts.Push(((IEnumerable<object>)_Scripts.Peek().Current).GetEnumerator());
+            }
+            if (_Scripts.Count == 0)
+                Game.Exit();
+            _Wait--;
+        }
+
+        public T Get<T>(string field)
+        {
+            return (T)typeof(FractalusGame).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Fractalus);
+        }
+
+        /// <summary>The back buffer as the game has drawn it this frame.</summary>
+        public Color[] Frame()
+        {
+            var Pixels = new Color[GraphicsDevice.PresentationParameters.BackBufferWidth * GraphicsDevice.PresentationParameters.BackBufferHeight];
+            GraphicsDevice.GetBackBufferData(Pixels);
+            return Pixels;
+        }
+
+        /// <summary>An xdotool key name (Return, Up, Control_L, f, ...) goes down or up.</summary>
+        public void Key(string key, bool down)
+        {
+            if (_Window == null)
+                _Window = Xdotool("search --pid " + Environment.ProcessId).Split('\n', StringSplitOptions.RemoveEmptyEntries).Last();
+            Xdotool((down ? "keydown" : "keyup") + " --window " + _Window + " " + key);
+        }
+
+        public void Button(Pad button, bool down)
+        {
+            SDL_JoystickSetVirtualButton(_Joystick, (int)button, (byte)(down ? 1 : 0));
+        }
+
+        /// <summary>Sets an axis from -1 to 1 (a trigger from 0 to 1); on a stick, -1 is left or up.</summary>
+        public void Move(Axis axis, float value)
+        {
+            SDL_JoystickSetVirtualAxis(_Joystick, (int)axis, (short)(value * 32767));
+        }
+
+        /// <summary>Holds a key for some frames, then lets it go and waits for the game to see it.</summary>
+        public IEnumerable<object> Press(string key, int frames = 2)
+        {
+            Key(key, true);
+            yield return frames;
+            Key(key, false);
+            yield return 2;
+        }
+
+        public IEnumerable<object> Press(Pad button, int frames = 3)
+        {
+            Button(button, true);
+            yield return frames;
+            Button(button, false);
+            yield return 3;
+        }
+
+        /// <summary>Waits, a frame at a time, until the condition holds.</summary>
+        public IEnumerable<object> Until(Func<bool> condition)
+        {
+            for (int i = 0; !condition(); i++)
+            {
+                if (i == 600)
+                    throw new TimeoutException("The condition did not hold within 600 frames.");
+                yield return 1;
+            }
+        }
+
+        static string Xdotool(string arguments)
+        {
+            using (var Process = System.Diagnostics.Process.Start(new ProcessStartInfo("xdotool", arguments) { RedirectStandardOutput = true }))
+            {
+                string Output = Process.StandardOutput.ReadToEnd();
+                Process.WaitForExit();
+                return Output;
+            }
+        }
+    }
+}
