@@ -23,5 +23,57 @@ namespace Fractalus.Tests
             Assert.Equal(int.MaxValue, h.Get<int>("IntroTextDisplayTime"));
             Assert.True(Frame.Count(C => C == Color.White) > 1000, "the intro text is drawn in white");
         }
+
+        [Fact]
+        public void EnterShowsTheControlsUntilReleasedAndTheGamepadPinsAndDismissesThem()
+        {
+            Harness.Play(ControlsScript);
+        }
+
+        IEnumerable<object> ControlsScript(Harness h)
+        {
+            // A on the pinned intro starts its fade.
+            yield return h.Press(Pad.A);
+            yield return h.Until(() => h.Get<int>("IntroTextDisplayTime") <= 0);
+
+            h.Key("Return", true);
+            yield return 5;
+            Assert.Equal(200, h.Get<int>("ControlsDisplayTime"));
+            h.Key("Return", false);
+            yield return h.Until(() => h.Get<int>("ControlsDisplayTime") <= 0);
+
+            // Start pins the controls until A, B or LeftShoulder starts their fade.
+            foreach (Pad Dismiss in new[] { Pad.A, Pad.B, Pad.LeftShoulder })
+            {
+                yield return h.Press(Pad.Start);
+                yield return 10;
+                Assert.Equal(int.MaxValue, h.Get<int>("ControlsDisplayTime"));
+                yield return h.Press(Dismiss);
+                yield return h.Until(() => h.Get<int>("ControlsDisplayTime") <= 0);
+            }
+        }
+
+        [Fact]
+        public void TheTrialGateKeepsBackFromSwitchingFractalsUntilTheGameIsBought()
+        {
+            Harness.Play(TrialScript);
+        }
+
+        IEnumerable<object> TrialScript(Harness h)
+        {
+            Assert.True(Guide.IsTrialMode);
+            yield return h.Press(Pad.Back);
+            Assert.True(h.Get<bool>("MandelBrot"));
+            Guide.IsTrialMode = false;
+            try
+            {
+                yield return h.Press(Pad.Back);
+                Assert.False(h.Get<bool>("MandelBrot"));
+            }
+            finally
+            {
+                Guide.IsTrialMode = true;
+            }
+        }
     }
 }

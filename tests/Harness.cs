@@ -59,7 +59,17 @@ namespace Fractalus.Tests
                 var Harness = new Harness(Game);
                 Harness._Scripts.Push(script(Harness).GetEnumerator());
                 Game.Components.Add(Harness);
-                Game.Run();
+                try
+                {
+                    Game.Run();
+                }
+                finally
+                {
+                    // MonoGame deletes a disposed game's GL context in the next game's loop, after
+                    // SDL was restarted, which crashes; the old context is left alone instead.
+                    Game.Dispose();
+                    ((List<IntPtr>)typeof(Microsoft.Xna.Framework.Graphics.GraphicsDevice).GetField("_disposeContexts", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
+                }
             }
         }
 
