@@ -65,10 +65,11 @@ namespace Fractalus.Tests
                 }
                 finally
                 {
-                    // MonoGame deletes a disposed game's GL context in the next game's loop, after
-                    // SDL was restarted, which crashes; the old context is left alone instead.
-                    Game.Dispose();
-                    ((List<IntPtr>)typeof(Microsoft.Xna.Framework.Graphics.GraphicsDevice).GetField("_disposeContexts", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
+                    // MonoGame deletes a disposed device's GL context in the next game's loop,
+                    // after SDL has been restarted, which breaks later games: it is deleted here,
+                    // while this game's window is still up.
+                    ((IDisposable)Game.Services.GetService(typeof(IGraphicsDeviceManager))).Dispose();
+                    typeof(Microsoft.Xna.Framework.Graphics.GraphicsDevice).GetMethod("DisposeContexts", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
                 }
             }
         }
