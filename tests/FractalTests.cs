@@ -145,5 +145,81 @@ namespace Fractalus.Tests
             Vector3 Bluish = h.Get<Vector3>("FractalColour");
             Assert.True(Bluish.Z == 1 && Bluish.X < 0.5f);
         }
+
+        [Fact]
+        public void TheColourScaleKeysAndButtonsTakeEachChannelOutOfThePictureAndBack()
+        {
+            Harness.Play(ColourScaleScript);
+        }
+
+        IEnumerable<object> ColourScaleScript(Harness h)
+        {
+            // The intro's white text fades first, so that only the fractal shows.
+            yield return h.Press(Pad.A);
+            yield return h.Until(() => h.Get<int>("IntroTextDisplayTime") <= 0);
+            string[] Lower = { "Delete", "End", "Next" }, Raise = { "Insert", "Home", "Prior" };
+            Pad[] Buttons = { Pad.B, Pad.A, Pad.X };
+            for (int i = 0; i < 3; i++)
+            {
+                int Channel = i;
+                Func<float> Scale = () => { Vector3 S = h.Get<Vector3>("FractalColourScale"); return new[] { S.X, S.Y, S.Z }[Channel]; };
+                Func<Color, byte> Value = C => new[] { C.R, C.G, C.B }[Channel];
+
+                h.Key(Lower[i], true);
+                yield return h.Until(() => Scale() == 0);
+                h.Key(Lower[i], false);
+                Assert.DoesNotContain(h.Frame(), C => Value(C) > 0);
+                h.Key(Raise[i], true);
+                yield return h.Until(() => Scale() >= 1);
+                h.Key(Raise[i], false);
+                Assert.Contains(h.Frame(), C => Value(C) > 0);
+
+                // The left stick down lowers the button's channel, up raises it.
+                h.Button(Buttons[i], true);
+                h.Move(Axis.LeftY, 1);
+                yield return h.Until(() => Scale() == 0);
+                Assert.DoesNotContain(h.Frame(), C => Value(C) > 0);
+                h.Move(Axis.LeftY, -1);
+                yield return h.Until(() => Scale() >= 1);
+                h.Move(Axis.LeftY, 0);
+                h.Button(Buttons[i], false);
+            }
+        }
+
+        class OneEffect : ContentManager
+        {
+            readonly Effect _Effect;
+
+            public OneEffect(IServiceProvider services, Effect effect) : base(services)
+            {
+                _Effect = effect;
+            }
+
+            public override T Load<T>(string assetName)
+            {
+                return (T)(object)_Effect;
+            }
+        }
+
+        [Fact]
+        public void GetParameterRefusesUnknownNamesTexturesAndTheMatrixTransform()
+        {
+            Harness.Play(ParameterScript);
+        }
+
+        IEnumerable<object> ParameterScript(Harness h)
+        {
+            Assert.Throws<InvalidOperationException>(() => h.Get<EffectRenderer>("fractalMandelBrotRenderer").GetParameter("Nope"));
+
+            // MonoGame's sprite effect has MatrixTransform and a texture, here typed as XNA types a
+            // `texture` declaration.
+            var Sprite = new SpriteEffect(h.GraphicsDevice);
+            typeof(EffectParameter).GetProperty("ParameterType").SetValue(Sprite.Parameters["Texture"], EffectParameterType.Texture);
+            var Renderer = new EffectRenderer(h.Fractalus, "Sprite", new SpriteBatch(h.GraphicsDevice), BlendState.Opaque, SamplerState.PointClamp, null);
+            Renderer.LoadContent(new OneEffect(h.Fractalus.Services, Sprite));
+            Assert.Throws<InvalidOperationException>(() => Renderer.GetParameter("Texture"));
+            Assert.Throws<InvalidOperationException>(() => Renderer.GetParameter("MatrixTransform"));
+            yield break;
+        }
     }
 }
