@@ -4,6 +4,7 @@ using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Content;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
 using Xunit;
 
 namespace Fractalus.Tests
@@ -23,18 +24,17 @@ namespace Fractalus.Tests
 
         IEnumerable<object> PanScript(Harness h)
         {
-            yield return 3;
-            Color[] Before = h.Frame();
-            Vector2 Pan = h.Get<Vector2>("pan");
-            yield return h.Press("Left", 5);
-            Assert.True(h.Get<Vector2>("pan").X > Pan.X);
-            AssertChanged(Before, h);
-
-            Before = h.Frame();
-            Pan = h.Get<Vector2>("pan");
-            yield return h.Press(Pad.DPadDown, 5);
-            Assert.True(h.Get<Vector2>("pan").Y < Pan.Y);
-            AssertChanged(Before, h);
+            foreach (var (Hold, Moved) in new (Action<bool>, Func<Vector2, Vector2, bool>)[] {
+                (Down => h.Key(Keys.Left, Down), (Was, Pan) => Pan.X > Was.X),
+                (Down => h.Button(Buttons.DPadDown, Down), (Was, Pan) => Pan.Y < Was.Y) })
+            {
+                Color[] Before = h.Frame();
+                Vector2 Was = h.Get<Vector2>("pan");
+                Hold(true);
+                yield return h.Until(() => Moved(Was, h.Get<Vector2>("pan")));
+                Hold(false);
+                AssertChanged(Before, h);
+            }
         }
 
         [Fact]
@@ -45,25 +45,17 @@ namespace Fractalus.Tests
 
         IEnumerable<object> ZoomScript(Harness h)
         {
-            yield return 3;
-            foreach (var (Zoom, In) in new (Func<IEnumerable<object>>, bool)[] {
-                (() => h.Press("w", 5), true), (() => h.Press("s", 5), false),
-                (() => Trigger(h, Axis.RightTrigger), true), (() => Trigger(h, Axis.LeftTrigger), false) })
+            foreach (var (Hold, In) in new (Action<bool>, bool)[] {
+                (Down => h.Key(Keys.W, Down), true), (Down => h.Key(Keys.S, Down), false),
+                (Down => h.Move(Axis.RightTrigger, Down ? 1 : 0), true), (Down => h.Move(Axis.LeftTrigger, Down ? 1 : 0), false) })
             {
                 Color[] Before = h.Frame();
                 float Was = h.Get<float>("zoom");
-                yield return Zoom();
-                Assert.Equal(In, h.Get<float>("zoom") < Was);
+                Hold(true);
+                yield return h.Until(() => In ? h.Get<float>("zoom") < Was : h.Get<float>("zoom") > Was);
+                Hold(false);
                 AssertChanged(Before, h);
             }
-        }
-
-        static IEnumerable<object> Trigger(Harness h, Axis trigger)
-        {
-            h.Move(trigger, 1);
-            yield return 5;
-            h.Move(trigger, 0);
-            yield return 3;
         }
 
         [Fact]
@@ -76,10 +68,10 @@ namespace Fractalus.Tests
         {
             yield return 3;
             Color[] Mandelbrot = h.Frame();
-            yield return h.Press("f");
+            yield return h.Press(Keys.F);
             Assert.False(h.Get<bool>("MandelBrot"));
             AssertChanged(Mandelbrot, h);
-            yield return h.Press("f");
+            yield return h.Press(Keys.F);
             Assert.Equal(Mandelbrot, h.Frame());
         }
 
@@ -91,28 +83,28 @@ namespace Fractalus.Tests
 
         IEnumerable<object> JuliaScript(Harness h)
         {
-            yield return 3;
             // Y with the stick is ignored while the Mandelbrot set shows.
-            h.Button(Pad.Y, true);
+            h.Button(Buttons.Y, true);
             h.Move(Axis.LeftX, 1);
-            yield return 5;
+            yield return h.Until(() => GamePad.GetState(PlayerIndex.One).IsButtonDown(Buttons.Y) && GamePad.GetState(PlayerIndex.One).ThumbSticks.Left.X > 0.5f);
+            yield return 3;
             Assert.Equal(new Vector2(-0.8f, 0.156f), h.Get<Vector2>("CCoord"));
             h.Move(Axis.LeftX, 0);
-            h.Button(Pad.Y, false);
+            h.Button(Buttons.Y, false);
 
-            yield return h.Press("f");
-            foreach (string Key in new[] { "j", "l" })
+            yield return h.Press(Keys.F);
+            foreach (Keys Key in new[] { Keys.J, Keys.L })
             {
                 Color[] Before = h.Frame();
                 yield return h.Press(Key, 5);
                 AssertChanged(Before, h);
             }
             Vector2 CCoord = h.Get<Vector2>("CCoord");
-            h.Button(Pad.Y, true);
+            h.Button(Buttons.Y, true);
             h.Move(Axis.LeftX, 1);
             yield return h.Until(() => h.Get<Vector2>("CCoord").X > CCoord.X);
             h.Move(Axis.LeftX, 0);
-            h.Button(Pad.Y, false);
+            h.Button(Buttons.Y, false);
         }
 
         [Fact]
@@ -123,12 +115,12 @@ namespace Fractalus.Tests
 
         IEnumerable<object> BaseColourScript(Harness h)
         {
-            yield return h.Press(Pad.A);
-            h.Key("c", true);
-            yield return h.Press("Right", 20);
+            yield return h.Press(Buttons.A);
+            h.Key(Keys.C, true);
+            yield return h.Press(Keys.Right, 20);
             Assert.True(h.Get<int>("ColourSwatchDisplayTime") > 0);
             Assert.Contains(h.Frame(), C => C.G > C.R + 50); // the wheel's greens and blues
-            h.Key("c", false);
+            h.Key(Keys.C, false);
             yield return h.Until(() => h.Get<int>("ColourSwatchDisplayTime") <= 0);
             Vector3 Reddish = h.Get<Vector3>("FractalColour");
             Assert.True(Reddish.X == 1 && Reddish.Y < 1 && Reddish.Z < 1);
@@ -139,11 +131,9 @@ namespace Fractalus.Tests
             // The stick up-left samples the wheel's rim in the blues.
             h.Move(Axis.RightX, -0.7f);
             h.Move(Axis.RightY, -0.7f);
-            yield return 5;
+            yield return h.Until(() => h.Get<Vector3>("FractalColour").Z == 1 && h.Get<Vector3>("FractalColour").X < 0.5f);
             h.Move(Axis.RightX, 0);
             h.Move(Axis.RightY, 0);
-            Vector3 Bluish = h.Get<Vector3>("FractalColour");
-            Assert.True(Bluish.Z == 1 && Bluish.X < 0.5f);
         }
 
         [Fact]
@@ -155,10 +145,10 @@ namespace Fractalus.Tests
         IEnumerable<object> ColourScaleScript(Harness h)
         {
             // The intro's white text fades first, so that only the fractal shows.
-            yield return h.Press(Pad.A);
+            yield return h.Press(Buttons.A);
             yield return h.Until(() => h.Get<int>("IntroTextDisplayTime") <= 0);
-            string[] Lower = { "Delete", "End", "Next" }, Raise = { "Insert", "Home", "Prior" };
-            Pad[] Buttons = { Pad.B, Pad.A, Pad.X };
+            Keys[] Lower = { Keys.Delete, Keys.End, Keys.PageDown }, Raise = { Keys.Insert, Keys.Home, Keys.PageUp };
+            Buttons[] Pads = { Buttons.B, Buttons.A, Buttons.X };
             for (int i = 0; i < 3; i++)
             {
                 int Channel = i;
@@ -175,14 +165,14 @@ namespace Fractalus.Tests
                 Assert.Contains(h.Frame(), C => Value(C) > 0);
 
                 // The left stick down lowers the button's channel, up raises it.
-                h.Button(Buttons[i], true);
+                h.Button(Pads[i], true);
                 h.Move(Axis.LeftY, 1);
                 yield return h.Until(() => Scale() == 0);
                 Assert.DoesNotContain(h.Frame(), C => Value(C) > 0);
                 h.Move(Axis.LeftY, -1);
                 yield return h.Until(() => Scale() >= 1);
                 h.Move(Axis.LeftY, 0);
-                h.Button(Buttons[i], false);
+                h.Button(Pads[i], false);
             }
         }
 

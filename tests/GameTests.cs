@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.GamerServices;
+using Microsoft.Xna.Framework.Input;
 using Xunit;
 
 namespace Fractalus.Tests
@@ -33,19 +34,20 @@ namespace Fractalus.Tests
         IEnumerable<object> ControlsScript(Harness h)
         {
             // A on the pinned intro starts its fade.
-            yield return h.Press(Pad.A);
+            yield return h.Press(Buttons.A);
             yield return h.Until(() => h.Get<int>("IntroTextDisplayTime") <= 0);
 
-            h.Key("Return", true);
-            yield return 5;
+            h.Key(Keys.Enter, true);
+            yield return h.Until(() => Keyboard.GetState().IsKeyDown(Keys.Enter));
+            yield return 3;
             Assert.Equal(200, h.Get<int>("ControlsDisplayTime"));
-            h.Key("Return", false);
+            h.Key(Keys.Enter, false);
             yield return h.Until(() => h.Get<int>("ControlsDisplayTime") <= 0);
 
             // Start pins the controls until A, B or LeftShoulder starts their fade.
-            foreach (Pad Dismiss in new[] { Pad.A, Pad.B, Pad.LeftShoulder })
+            foreach (Buttons Dismiss in new[] { Buttons.A, Buttons.B, Buttons.LeftShoulder })
             {
-                yield return h.Press(Pad.Start);
+                yield return h.Press(Buttons.Start);
                 yield return 10;
                 Assert.Equal(int.MaxValue, h.Get<int>("ControlsDisplayTime"));
                 yield return h.Press(Dismiss);
@@ -62,12 +64,12 @@ namespace Fractalus.Tests
         IEnumerable<object> TrialScript(Harness h)
         {
             Assert.True(Guide.IsTrialMode);
-            yield return h.Press(Pad.Back);
+            yield return h.Press(Buttons.Back);
             Assert.True(h.Get<bool>("MandelBrot"));
             Guide.IsTrialMode = false;
             try
             {
-                yield return h.Press(Pad.Back);
+                yield return h.Press(Buttons.Back);
                 Assert.False(h.Get<bool>("MandelBrot"));
             }
             finally

@@ -6,14 +6,14 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using Fractalus;
 using Microsoft.Xna.Framework;
+using Microsoft.Xna.Framework.Input;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Fractalus.Tests
 {
-    /// <summary>SDL's virtual game controller: the buttons and axes in the order of its mapping.</summary>
-    public enum Pad { A, B, X, Y, Back, Guide, Start, LeftStick, RightStick, LeftShoulder, RightShoulder, DPadUp, DPadDown, DPadLeft, DPadRight }
+    /// <summary>The axes of SDL's virtual game controller, in the order of its mapping.</summary>
     public enum Axis { LeftX, LeftY, RightX, RightY, LeftTrigger, RightTrigger }
 
     /// <summary>
@@ -25,6 +25,9 @@ namespace Fractalus.Tests
     public class Harness : DrawableGameComponent
     {
         const string Sdl = "libSDL2-2.0.so.0";
+        /// <summary>The buttons of SDL's virtual game controller, in the order of its mapping.</summary>
+        static readonly Buttons[] PadButtons = { Buttons.A, Buttons.B, Buttons.X, Buttons.Y, Buttons.Back, Buttons.BigButton, Buttons.Start, Buttons.LeftStick, Buttons.RightStick, Buttons.LeftShoulder, Buttons.RightShoulder, Buttons.DPadUp, Buttons.DPadDown, Buttons.DPadLeft, Buttons.DPadRight };
+        [DllImport(Sdl)] static extern bool SDL_SetHint(string name, string value);
         [DllImport(Sdl)] static extern int SDL_JoystickAttachVirtual(int type, int axes, int buttons, int hats);
         [DllImport(Sdl)] static extern Guid SDL_JoystickGetDeviceGUID(int index);
         [DllImport(Sdl)] static extern void SDL_JoystickGetGUIDString(Guid guid, byte[] text, int length);
@@ -42,6 +45,9 @@ namespace Fractalus.Tests
         Harness(FractalusGame game) : base(game)
         {
             Fractalus = game;
+            // Without a window manager the window may go without keyboard focus, and SDL then
+            // drops the pad's moves away from the centre.
+            SDL_SetHint("SDL_JOYSTICK_ALLOW_BACKGROUND_EVENTS", "1");
             int Index = SDL_JoystickAttachVirtual(2, 6, 15, 0);
             byte[] Guid = new byte[33];
             SDL_JoystickGetGUIDString(SDL_JoystickGetDeviceGUID(Index), Guid, Guid.Length);
@@ -105,17 +111,26 @@ namespace Fractalus.Tests
             return Pixels;
         }
 
-        /// <summary>An xdotool key name (Return, Up, Control_L, f, ...) goes down or up.</summary>
-        public void Key(string key, bool down)
+        /// <summary>A key goes down or up in the game's window.</summary>
+        public void Key(Keys key, bool down)
         {
             if (_Window == null)
                 _Window = Xdotool("search --pid " + Environment.ProcessId).Split('\n', StringSplitOptions.RemoveEmptyEntries).Last();
-            Xdotool((down ? "keydown" : "keyup") + " --window " + _Window + " " + key);
+            string Name = key switch
+            {
+                Keys.Enter => "Return",
+                Keys.LeftControl => "Control_L",
+                Keys.PageUp => "Prior",
+                Keys.PageDown => "Next",
+                >= Keys.A and <= Keys.Z => key.ToString().ToLower(),
+                _ => key.ToString()
+            };
+            Xdotool((down ? "keydown" : "keyup") + " --window " + _Window + " " + Name);
         }
 
-        public void Button(Pad button, bool down)
+        public void Button(Buttons button, bool down)
         {
-            SDL_JoystickSetVirtualButton(_Joystick, (int)button, (byte)(down ? 1 : 0));
+            SDL_JoystickSetVirtualButton(_Joystick, Array.IndexOf(PadButtons, button), (byte)(down ? 1 : 0));
         }
 
         /// <summary>Sets an axis from -1 to 1 (a trigger from 0 to 1); on a stick, -1 is left or up.</summary>
@@ -124,21 +139,23 @@ namespace Fractalus.Tests
             SDL_JoystickSetVirtualAxis(_Joystick, (int)axis, (short)(value * 32767));
         }
 
-        /// <summary>Holds a key for some frames, then lets it go and waits for the game to see it.</summary>
-        public IEnumerable<object> Press(string key, int frames = 2)
+        /// <summary>Holds a key until the game has seen it for some frames, then lets it go.</summary>
+        public IEnumerable<object> Press(Keys key, int frames = 2)
         {
             Key(key, true);
+            yield return Until(() => Keyboard.GetState().IsKeyDown(key));
             yield return frames;
             Key(key, false);
-            yield return 2;
+            yield return Until(() => Keyboard.GetState().IsKeyUp(key));
         }
 
-        public IEnumerable<object> Press(Pad button, int frames = 3)
+        public IEnumerable<object> Press(Buttons button, int frames = 2)
         {
             Button(button, true);
+            yield return Until(() => GamePad.GetState(PlayerIndex.One).IsButtonDown(button));
             yield return frames;
             Button(button, false);
-            yield return 3;
+            yield return Until(() => GamePad.GetState(PlayerIndex.One).IsButtonUp(button));
         }
 
         /// <summary>Waits, a frame at a time, until the condition holds.</summary>

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using Microsoft.Xna.Framework;
 using Microsoft.Xna.Framework.Graphics;
+using Microsoft.Xna.Framework.Input;
 using Microsoft.Xna.Framework.Media;
 using Xunit;
 
@@ -50,24 +51,24 @@ namespace Fractalus.Tests
         static IEnumerable<object> Choose(Harness h, int index)
         {
             int LineSpacing = h.Get<SpriteFont>("_SmallMenuFont").LineSpacing;
-            h.Key("Down", true);
+            h.Key(Keys.Down, true);
             yield return h.Until(() => (int)(-h.Get<Vector2>("ChoosingMusicPos").Y / LineSpacing + 0.5f) >= index);
-            h.Key("Down", false);
+            h.Key(Keys.Down, false);
             int Depth = h.Get<INarrowingSelection>("_MediaLibraries").SelectedItems.Count();
-            h.Key("Right", true);
+            h.Key(Keys.Right, true);
             yield return h.Until(() => h.Get<INarrowingSelection>("_MediaLibraries").SelectedItems.Count() > Depth);
-            h.Key("Right", false);
+            h.Key(Keys.Right, false);
             yield return 2;
         }
 
         static IEnumerable<object> ChooseAndPlay(Harness h, string expected, params int[] path)
         {
-            yield return h.Press("Control_L");
+            yield return h.Press(Keys.LeftControl);
             Assert.True(h.Get<bool>("ChoosingMusic"));
             foreach (int Index in path)
                 yield return Choose(h, Index);
             Assert.Equal(expected, Chosen(h).Name);
-            yield return h.Press("Control_L");
+            yield return h.Press(Keys.LeftControl);
             Assert.False(h.Get<bool>("ChoosingMusic"));
         }
 
@@ -96,26 +97,26 @@ namespace Fractalus.Tests
 
         IEnumerable<object> ChooseAlbumScript(Harness h)
         {
-            yield return h.Press(Pad.LeftShoulder);
-            yield return h.Press(Pad.A);
-            yield return h.Press(Pad.A);
+            yield return h.Press(Buttons.LeftShoulder);
+            yield return h.Press(Buttons.A);
+            yield return h.Press(Buttons.A);
             Assert.Equal("Artists", Chosen(h).Name);
-            yield return h.Press(Pad.B);
+            yield return h.Press(Buttons.B);
             Assert.NotEqual("Artists", Chosen(h).Name);
             // The stick pushed up moves the list up, to the library's third column, Albums.
             int LineSpacing = h.Get<SpriteFont>("_SmallMenuFont").LineSpacing;
             h.Move(Axis.LeftY, -1);
             yield return h.Until(() => (int)(-h.Get<Vector2>("ChoosingMusicPos").Y / LineSpacing + 0.5f) >= 2);
             h.Move(Axis.LeftY, 0);
-            yield return h.Press(Pad.A);
-            yield return h.Press(Pad.A);
+            yield return h.Press(Buttons.A);
+            yield return h.Press(Buttons.A);
             Assert.Equal("First", Chosen(h).Name);
-            yield return h.Press(Pad.LeftShoulder);
+            yield return h.Press(Buttons.LeftShoulder);
             Assert.Equal("Alpha", Playing);
 
-            yield return h.Press("n");
+            yield return h.Press(Keys.N);
             Assert.Equal("Beta", Playing);
-            yield return h.Press(Pad.RightShoulder);
+            yield return h.Press(Buttons.RightShoulder);
             Assert.Equal("Alpha", Playing);
         }
 
@@ -128,9 +129,9 @@ namespace Fractalus.Tests
         IEnumerable<object> PlaylistScript(Harness h)
         {
             // With nothing playing, the keys set the scales.
-            h.Key("Delete", true);
+            h.Key(Keys.Delete, true);
             yield return h.Until(() => h.Get<Vector3>("FractalColourScale").X == 0);
-            h.Key("Delete", false);
+            h.Key(Keys.Delete, false);
 
             // The library, Playlists, Mix.
             yield return ChooseAndPlay(h, "Mix", 0, 3, 0);
@@ -141,9 +142,9 @@ namespace Fractalus.Tests
             Assert.True(Scale.X > 10 * Scale.Y && Scale.X > 10 * Scale.Z);
 
             typeof(MediaQueue).Assembly.GetType("Microsoft.Xna.Framework.Media.MediaPlayer").GetMethod("Stop").Invoke(null, null);
-            h.Key("Insert", true);
+            h.Key(Keys.Insert, true);
             yield return h.Until(() => h.Get<Vector3>("FractalColourScale").X >= 1);
-            h.Key("Insert", false);
+            h.Key(Keys.Insert, false);
         }
     }
 }
