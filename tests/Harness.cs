@@ -29,6 +29,8 @@ namespace Fractalus.Tests
         static readonly Buttons[] PadButtons = { Buttons.A, Buttons.B, Buttons.X, Buttons.Y, Buttons.Back, Buttons.BigButton, Buttons.Start, Buttons.LeftStick, Buttons.RightStick, Buttons.LeftShoulder, Buttons.RightShoulder, Buttons.DPadUp, Buttons.DPadDown, Buttons.DPadLeft, Buttons.DPadRight };
         [DllImport(Sdl)] static extern bool SDL_SetHint(string name, string value);
         [DllImport(Sdl)] static extern int SDL_JoystickAttachVirtual(int type, int axes, int buttons, int hats);
+        [DllImport(Sdl)] static extern int SDL_JoystickDetachVirtual(int index);
+        [DllImport(Sdl)] static extern void SDL_JoystickClose(IntPtr joystick);
         [DllImport(Sdl)] static extern Guid SDL_JoystickGetDeviceGUID(int index);
         [DllImport(Sdl)] static extern void SDL_JoystickGetGUIDString(Guid guid, byte[] text, int length);
         [DllImport(Sdl)] static extern int SDL_GameControllerAddMapping(string mapping);
@@ -39,24 +41,43 @@ namespace Fractalus.Tests
         public readonly FractalusGame Fractalus;
         readonly Stack<IEnumerator<object>> _Scripts = new Stack<IEnumerator<object>>();
         readonly IntPtr _Joystick;
+        readonly int _JoystickIndex;
         int _Wait, _Frames;
         string _Window;
 
         Harness(FractalusGame game) : base(game)
         {
             Fractalus = game;
-            // Without a window manager the window may go without keyboard focus, and SDL then
-            // drops the pad's moves away from the centre.
+            // SDL drops pad presses while the window lacks keyboard focus, as it may at the start
+            // under a display without a window manager.
             SDL_SetHint("SDL_JOYSTICK_ALLOW_BACKGROUND_EVENTS", "1");
-            int Index = SDL_JoystickAttachVirtual(2, 6, 15, 0);
+            int Index = _JoystickIndex = SDL_JoystickAttachVirtual(2, 6, 15, 0);
             byte[] Guid = new byte[33];
             SDL_JoystickGetGUIDString(SDL_JoystickGetDeviceGUID(Index), Guid, Guid.Length);
             SDL_GameControllerAddMapping(System.Text.Encoding.ASCII.GetString(Guid, 0, 32) + ",Virtual Pad,a:b0,b:b1,x:b2,y:b3,back:b4,guide:b5,start:b6,leftstick:b7,rightstick:b8,leftshoulder:b9,rightshoulder:b10,dpup:b11,dpdown:b12,dpleft:b13,dpright:b14,leftx:a0,lefty:a1,rightx:a2,righty:a3,lefttrigger:a4,righttrigger:a5,");
             _Joystick = SDL_JoystickOpen(Index);
         }
 
+        class PadNotSeenException : Exception { }
+
         /// <summary>Runs a game until the script ends; the script's failures fail the test.</summary>
         public static void Play(Func<Harness, IEnumerable<object>> script)
+        {
+            // Now and then the game opens a pad that is not the virtual one; a new game is tried.
+            for (int Try = 1; ; Try++)
+            {
+                try
+                {
+                    PlayOnce(script);
+                    return;
+                }
+                catch (PadNotSeenException) when (Try < 3)
+                {
+                }
+            }
+        }
+
+        static void PlayOnce(Func<Harness, IEnumerable<object>> script)
         {
             using (var Game = new FractalusGame())
             {
@@ -64,6 +85,7 @@ namespace Fractalus.Tests
                 Game.IsFixedTimeStep = false;
                 var Harness = new Harness(Game);
                 Harness._Scripts.Push(script(Harness).GetEnumerator());
+                Harness._Scripts.Push(Harness.PadCheck().GetEnumerator());
                 Game.Components.Add(Harness);
                 try
                 {
@@ -71,11 +93,17 @@ namespace Fractalus.Tests
                 }
                 finally
                 {
+                    // SDL keeps a virtual pad from one game to the next, with its last state.
+                    SDL_JoystickClose(Harness._Joystick);
+                    SDL_JoystickDetachVirtual(Harness._JoystickIndex);
                     // MonoGame deletes a disposed device's GL context in the next game's loop,
                     // after SDL has been restarted, which breaks later games: it is deleted here,
-                    // while this game's window is still up.
+                    // while this game's window is still up. Its list of gamepads outlives the game
+                    // too, and would hand this game's closed pad to the next as PlayerIndex.One.
                     ((IDisposable)Game.Services.GetService(typeof(IGraphicsDeviceManager))).Dispose();
                     typeof(Microsoft.Xna.Framework.Graphics.GraphicsDevice).GetMethod("DisposeContexts", BindingFlags.Static | BindingFlags.NonPublic).Invoke(null, null);
+                    foreach (string Field in new[] { "Gamepads", "_translationTable" })
+                        ((System.Collections.IDictionary)typeof(GamePad).GetField(Field, BindingFlags.Static | BindingFlags.NonPublic).GetValue(null)).Clear();
                 }
             }
         }
@@ -136,7 +164,7 @@ namespace Fractalus.Tests
         /// <summary>Sets an axis from -1 to 1 (a trigger from 0 to 1); on a stick, -1 is left or up.</summary>
         public void Move(Axis axis, float value)
         {
-            SDL_JoystickSetVirtualAxis(_Joystick, (int)axis, (short)(value * 32767));
+            SDL_JoystickSetVirtualAxis(_Joystick, (int)axis, (short)((axis >= Axis.LeftTrigger ? value * 2 - 1 : value) * 32767));
         }
 
         /// <summary>Holds a key until the game has seen it for some frames, then lets it go.</summary>
@@ -158,13 +186,27 @@ namespace Fractalus.Tests
             yield return Until(() => GamePad.GetState(PlayerIndex.One).IsButtonUp(button));
         }
 
+        /// <summary>Before the script: the Guide button, which the game does not use, must reach it.</summary>
+        IEnumerable<object> PadCheck()
+        {
+            Button(Buttons.BigButton, true);
+            for (int i = 0; !GamePad.GetState(PlayerIndex.One).IsButtonDown(Buttons.BigButton); i++)
+            {
+                if (i == 60)
+                    throw new PadNotSeenException();
+                yield return 1;
+            }
+            Button(Buttons.BigButton, false);
+            yield return Until(() => GamePad.GetState(PlayerIndex.One).IsButtonUp(Buttons.BigButton));
+        }
+
         /// <summary>Waits, a frame at a time, until the condition holds.</summary>
-        public IEnumerable<object> Until(Func<bool> condition)
+        public IEnumerable<object> Until(Func<bool> condition, [System.Runtime.CompilerServices.CallerLineNumber] int line = 0)
         {
             for (int i = 0; !condition(); i++)
             {
                 if (i == 600)
-                    throw new TimeoutException("The condition did not hold within 600 frames.");
+                    throw new TimeoutException("The condition on line " + line + " did not hold within 600 frames.");
                 yield return 1;
             }
         }

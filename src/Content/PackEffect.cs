@@ -1,5 +1,6 @@
-// A build step (an MSBuild inline task, see Fractalus.csproj): packs each GLSL pixel shader into
-// the .xnb effect that MonoGame's OpenGL runtime loads with Content.Load<Effect>. MonoGame's own
+// A build step (an MSBuild inline task, see Fractalus.csproj): packs GLSL pixel shaders into the
+// .xnb effects that MonoGame's OpenGL runtime loads with Content.Load<Effect>, each named by its
+// item's EffectName, with its Define (if any) defined at the top of the shader. MonoGame's own
 // effect compiler needs DirectX's HLSL compiler, which only Windows has, so the effects are written
 // in GLSL and packed here. Each parameter is a line `#define Name ps_uniforms_vec4[slot].xyz`: its
 // name, its 16-byte slot in the uniform array, and its size (the swizzle's length, 1 to 4 floats).
@@ -21,8 +22,9 @@ public class PackEffect : Task
     {
         foreach (ITaskItem Shader in Shaders)
         {
-            string Name = Path.GetFileNameWithoutExtension(Shader.ItemSpec);
-            string Glsl = File.ReadAllText(Shader.ItemSpec);
+            string Name = Shader.GetMetadata("EffectName");
+            string Define = Shader.GetMetadata("Define");
+            string Glsl = (Define == string.Empty ? string.Empty : "#define " + Define + "\n") + File.ReadAllText(Shader.ItemSpec);
             MatchCollection Parameters = Regex.Matches(Glsl, @"^#define\s+(\w+)\s+ps_uniforms_vec4\[(\d+)\]\.([xyzw]+)", RegexOptions.Multiline);
             int Slots = int.Parse(Regex.Match(Glsl, @"uniform\s+vec4\s+ps_uniforms_vec4\[(\d+)\]").Groups[1].Value);
 
