@@ -182,14 +182,16 @@ namespace Microsoft.Xna.Framework.Media
             }
 
             // A Hann-windowed DFT; a full-scale sine gives about 1 in its bin.
+            double[] Windowed = new double[WindowLength];
+            for (int n = 0; n < WindowLength; n++)
+                Windowed[n] = Mono[n] * (0.5 - 0.5 * Math.Cos(2 * Math.PI * n / WindowLength));
             for (int k = 0; k < visualizationData._Frequencies.Length; k++)
             {
                 double Re = 0, Im = 0;
                 for (int n = 0; n < WindowLength; n++)
                 {
-                    double Windowed = Mono[n] * (0.5 - 0.5 * Math.Cos(2 * Math.PI * n / WindowLength));
-                    Re += Windowed * Math.Cos(2 * Math.PI * k * n / WindowLength);
-                    Im -= Windowed * Math.Sin(2 * Math.PI * k * n / WindowLength);
+                    Re += Windowed[n] * Math.Cos(2 * Math.PI * k * n / WindowLength);
+                    Im -= Windowed[n] * Math.Sin(2 * Math.PI * k * n / WindowLength);
                 }
                 visualizationData._Frequencies[k] = (float)Math.Min(1.0, 4.0 * Math.Sqrt(Re * Re + Im * Im) / WindowLength);
             }
