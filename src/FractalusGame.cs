@@ -469,8 +469,7 @@ namespace Fractalus {
                         INarrowingSelection SelectionToPlay = _MediaLibraries.SelectedItems.Last();
                         if (SelectionToPlay.SelectionObject is MediaLibrary) {
                             MediaLibrary ML = (SelectionToPlay.SelectionObject as MediaLibrary);
-                            // MediaPlayer.Play with an empty collection is skipped. The keyboard
-                            // path below does not make this check.
+                            // MediaPlayer.Play with an empty collection is skipped.
                             if (ML.Songs.Count != 0) {
                                 MediaPlayer.Play(ML.Songs);
                             }
@@ -689,27 +688,34 @@ namespace Fractalus {
                 FractalColour = new Vector3((float)ColourWheelData[Sample.X, Sample.Y].R / 255, (float)ColourWheelData[Sample.X, Sample.Y].G / 255, (float)ColourWheelData[Sample.X, Sample.Y].B / 255);
             }
 
-            // This mirrors the gamepad chooser toggle, but it plays without checking for empty
-            // song collections.
+            // This mirrors the gamepad chooser toggle.
             if (MediaPlayer.GameHasControl && CurrentKeyState.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.LeftControl) && PreviousKeyState.IsKeyUp(Microsoft.Xna.Framework.Input.Keys.LeftControl)) {
                 if (ChoosingMusic) {
                     ChoosingMusic = false;
                     INarrowingSelection SelectionToPlay = _MediaLibraries.SelectedItems.Last();
                     if (SelectionToPlay.SelectionObject is MediaLibrary) {
                         MediaLibrary ML = (SelectionToPlay.SelectionObject as MediaLibrary);
-                        MediaPlayer.Play(ML.Songs);
+                        if (ML.Songs.Count != 0) {
+                            MediaPlayer.Play(ML.Songs);
+                        }
 
                     } else if (SelectionToPlay.SelectionObject is Playlist) {
                         Playlist ML = (SelectionToPlay.SelectionObject as Playlist);
-                        MediaPlayer.Play(ML.Songs);
+                        if (ML.Songs.Count != 0) {
+                            MediaPlayer.Play(ML.Songs);
+                        }
 
                     } else if (SelectionToPlay.SelectionObject is Artist) {
                         Artist ML = (SelectionToPlay.SelectionObject as Artist);
-                        MediaPlayer.Play(ML.Songs);
+                        if (ML.Songs.Count != 0) {
+                            MediaPlayer.Play(ML.Songs);
+                        }
 
                     } else if (SelectionToPlay.SelectionObject is Album) {
                         Album ML = (SelectionToPlay.SelectionObject as Album);
-                        MediaPlayer.Play(ML.Songs);
+                        if (ML.Songs.Count != 0) {
+                            MediaPlayer.Play(ML.Songs);
+                        }
                     } else if (SelectionToPlay.SelectionObject is Song) {
                         Song ML = (SelectionToPlay.SelectionObject as Song);
                         MediaPlayer.Play(ML);

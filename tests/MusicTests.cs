@@ -15,7 +15,8 @@ namespace Fractalus.Tests
     {
         /// <summary>
         /// A Music folder of tones under a home of its own: Alpha and Beta by Ann on the album
-        /// First (Jazz), Gamma by Bob on Second (Rock), and the playlist Mix of Gamma and Alpha.
+        /// First (Jazz), Gamma by Bob on Second (Rock), the playlist Mix of Gamma and Alpha, and the
+        /// playlist Void, whose one song is missing.
         /// </summary>
         static MusicTests()
         {
@@ -27,6 +28,7 @@ namespace Fractalus.Tests
                 Process.Start("ffmpeg", $"-loglevel error -f lavfi -i sine=frequency={Frequency}:duration=20 -metadata title={Title} -metadata artist={Artist} -metadata album={Album} -metadata genre={Genre} -c:a libvorbis {Path.Combine(Music, File)}").WaitForExit();
             }
             File.WriteAllLines(Path.Combine(Music, "Mix.m3u"), new[] { "#EXTM3U", "c.ogg", "a.ogg" });
+            File.WriteAllLines(Path.Combine(Music, "Void.m3u"), new[] { "missing.ogg" });
             Environment.SetEnvironmentVariable("HOME", Home);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
         }
@@ -118,6 +120,21 @@ namespace Fractalus.Tests
             Assert.Equal("Beta", Playing);
             yield return h.Press(Buttons.RightShoulder);
             Assert.Equal("Alpha", Playing);
+        }
+
+        [Fact]
+        public void TheKeyboardPlaysNothingFromAnEmptyPlaylistAndTheNextTrackKeyThenDoesNothing()
+        {
+            Harness.Play(EmptyPlaylistScript);
+        }
+
+        IEnumerable<object> EmptyPlaylistScript(Harness h)
+        {
+            // The library, Playlists, Void.
+            yield return ChooseAndPlay(h, "Void", 0, 3, 1);
+            Assert.Equal(MediaState.Stopped, Player<MediaState>("State"));
+            yield return h.Press(Keys.N);
+            Assert.Equal(MediaState.Stopped, Player<MediaState>("State"));
         }
 
         [Fact]
