@@ -103,6 +103,7 @@ namespace Fractalus
 
             if (_OutputRenderTargets == null || _OutputRenderTargets[0] == null)
             {
+                _OutputRenderTargets = null;
                 _OutputRenderTargetBindings = null;
                 return;
             }

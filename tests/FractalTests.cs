@@ -192,7 +192,7 @@ namespace Fractalus.Tests
         }
 
         [Fact]
-        public void GetParameterRefusesUnknownNamesTexturesAndTheMatrixTransform()
+        public void TheRendererRefusesUnknownTextureAndMatrixParametersAndDrawsANullTargetToTheBackBuffer()
         {
             Harness.Play(ParameterScript);
         }
@@ -209,6 +209,10 @@ namespace Fractalus.Tests
             Renderer.LoadContent(new OneEffect(h.Fractalus.Services, Sprite));
             Assert.Throws<InvalidOperationException>(() => Renderer.GetParameter("Texture"));
             Assert.Throws<InvalidOperationException>(() => Renderer.GetParameter("MatrixTransform"));
+
+            Renderer.DefineOutputs((RenderTarget2D)null);
+            Renderer.SetSourceTexture(new Texture2D(h.GraphicsDevice, 1, 1));
+            Renderer.Draw(true);
             yield break;
         }
     }
