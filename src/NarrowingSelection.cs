@@ -246,8 +246,9 @@ namespace Fractalus
             }
 
             // The _GettingNextItem check stops two completed passes from fetching source items at
-            // the same time.
-            if (e.CompletedEnumeration && !_EndOfSourceEnumerator && !_GettingNextItem)
+            // the same time. Single-threaded, a pass that ends while another enumerator is open
+            // fetches nothing, as AddNextItem would wait on this thread for that one to close.
+            if (e.CompletedEnumeration && !_EndOfSourceEnumerator && !_GettingNextItem && (MultiThreaded || _EnumerationCount == 0))
             {
                 //If the enumeration was completed and the source isn't empty
                 //Lets get the next item in the source

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Fractalus.Tests
@@ -37,9 +38,11 @@ namespace Fractalus.Tests
         }
 
         [Fact]
-        public void EachFullPassHandsOutOneMoreCachedItemAndAnEarlyStopHandsOutNone()
+        public void EachFullPassHandsOutOneMoreCachedItemAndAnEarlyStopOrAPassInsideAnotherHandsOutNone()
         {
             var Stream = new CachedStreamingEnumerable<int>(new[] { 1, 2, 3 }, false);
+            using (var Open = Stream.GetEnumerator())
+                Assert.True(Task.Run(() => Assert.Empty(Stream.ToList())).Wait(5000));
             Assert.Empty(Stream.ToList());
             Assert.Equal(new[] { 1 }, Stream.ToList());
             Assert.Equal(1, Stream.First());
