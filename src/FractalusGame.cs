@@ -108,8 +108,8 @@ namespace Fractalus {
             GamerServicesComponent GamerServices = new GamerServicesComponent(this);
             Components.Add(GamerServices);
 
-            // Visualization starts off, and Update then follows the media player's playing state.
-            MediaPlayer.IsVisualizationEnabled = false;
+            // Visualization starts on, and the V key turns it off and on again.
+            MediaPlayer.IsVisualizationEnabled = true;
 
             graphics = new GraphicsDeviceManager(this);
             graphics.PreferredBackBufferWidth = 1000;
@@ -645,12 +645,9 @@ namespace Fractalus {
                 FractalColourScale.Z -= 0.1f;
             }
             if (!ChoosingMusic) {
-                // While music plays, visualization is forced on every frame, so the V key toggle
-                // only holds until the next frame outside the music chooser. Frequency data
-                // therefore drives the colour scales whenever a song is playing.
-                MediaPlayer.IsVisualizationEnabled = MediaPlayer.State == MediaState.Playing;
-            
-                if (MediaPlayer.IsVisualizationEnabled) {
+                // Frequency data drives the colour scales while a song is playing, unless the V
+                // key has turned visualization off.
+                if (MediaPlayer.IsVisualizationEnabled && MediaPlayer.State == MediaState.Playing) {
                     VisualizationData vd = new VisualizationData();
                     MediaPlayer.GetVisualizationData(vd);
                     // The frequency bins are split into three bands for red, green and blue. Any
@@ -659,8 +656,8 @@ namespace Fractalus {
                     // summing to 10 gives a scale of 2.
                     int Third = vd.Frequencies.Count / 3;
                     // This overwrites any manual colour scale set earlier in the frame by keys or
-                    // stick, so the manual scale only holds while no music is playing or the
-                    // chooser is open.
+                    // stick, so the manual scale only holds while no music is playing, the chooser
+                    // is open or visualization is off.
                     FractalColourScale.X = (float)(vd.Frequencies.Take(Third).Sum()) / 5.0f;
                     FractalColourScale.Y = (float)vd.Frequencies.Skip(Third).Take(Third).Sum() / 5.0f;
                     FractalColourScale.Z = (float)vd.Frequencies.Skip(Third * 2).Sum() / 5.0f;
