@@ -658,9 +658,9 @@ namespace Fractalus {
                     // This overwrites any manual colour scale set earlier in the frame by keys or
                     // stick, so the manual scale only holds while no music is playing, the chooser
                     // is open or visualization is off.
-                    FractalColourScale.X = (float)(vd.Frequencies.Take(Third).Sum()) / 5.0f;
-                    FractalColourScale.Y = (float)vd.Frequencies.Skip(Third).Take(Third).Sum() / 5.0f;
-                    FractalColourScale.Z = (float)vd.Frequencies.Skip(Third * 2).Sum() / 5.0f;
+                    FractalColourScale.X = vd.Frequencies.Take(Third).Sum() / 5.0f;
+                    FractalColourScale.Y = vd.Frequencies.Skip(Third).Take(Third).Sum() / 5.0f;
+                    FractalColourScale.Z = vd.Frequencies.Skip(Third * 2).Sum() / 5.0f;
                     
                 }
             }
@@ -751,7 +751,7 @@ namespace Fractalus {
 
                 // Align masked area to the left
                 if (-ChoosingMusicPos.X < _MediaLibraries.SelectedItems.Select((INarrowingSelection CS) => { return CS.Dimensions(_SmallMenuFont).X; }).Aggregate((float a, float n) => a + n) - _MediaLibraries.SelectedItems.Last().Dimensions(_SmallMenuFont).X && _MediaLibraries.SelectedItems.Count() > 1) {    
-                    ChoosingMusicPos.Y = (float)_MediaLibraries.SelectedItems.Reverse().Skip(1).First().Children.TakeWhile((INarrowingSelection NS) => { return !NS.Selected; }).Count() * -_SmallMenuFont.LineSpacing;
+                    ChoosingMusicPos.Y = _MediaLibraries.SelectedItems.Reverse().Skip(1).First().Children.TakeWhile((INarrowingSelection NS) => { return !NS.Selected; }).Count() * -_SmallMenuFont.LineSpacing;
                     _MediaLibraries.SelectedItems.Last().Selected = false;
                     _MediaLibraries.SelectedItems.Last().SelectedChild = null;
                 }
@@ -759,7 +759,7 @@ namespace Fractalus {
                 if (-ChoosingMusicPos.X > _MediaLibraries.SelectedItems.Select((INarrowingSelection CS) => { return CS.Dimensions(_SmallMenuFont).X; }).Aggregate((float a, float n) => a + n)) {
                     INarrowingSelection LTBC = _MediaLibraries.SelectedItems.Last();
                     if (LTBC.Children != null) {
-                        int SelectionIndex = (int)(Math.Min(LTBC.Children.Count() - 1, Math.Max((int)(-ChoosingMusicPos.Y / _SmallMenuFont.LineSpacing + 0.5f), 0)));
+                        int SelectionIndex = Math.Min(LTBC.Children.Count() - 1, Math.Max((int)(-ChoosingMusicPos.Y / _SmallMenuFont.LineSpacing + 0.5f), 0));
                         // An empty child list would make First() throw, so this check guards the
                         // selection.
                         if (LTBC.Children.Count() > 0) {
@@ -782,10 +782,9 @@ namespace Fractalus {
         }
 
         protected override void Draw(GameTime gameTime) {
-            Viewport OG = GraphicsDevice.Viewport;
             // Aspect is height over width, the inverse of Viewport.AspectRatio, and it is passed
             // to the shader as is.
-            float Aspect = ((float)OG.Height / (float)GraphicsDevice.Viewport.Width);
+            float Aspect = (float)GraphicsDevice.Viewport.Height / GraphicsDevice.Viewport.Width;
 
             if (MandelBrot) {
                 fractalMandelBrotRenderer.GetParameter("Colour").SetValue(FractalColour);
@@ -818,9 +817,9 @@ namespace Fractalus {
                 spriteBatch.Begin();
                 // The alpha falls linearly with the remaining time, so the wheel fades out over
                 // ColourSwatchDisplayTimeMax milliseconds.
-                spriteBatch.Draw(ColourWheelTexture, TheDrawPositionOfWheel, Color.White * ((float)ColourSwatchDisplayTime / (float)ColourSwatchDisplayTimeMax));
+                spriteBatch.Draw(ColourWheelTexture, TheDrawPositionOfWheel, Color.White * ((float)ColourSwatchDisplayTime / ColourSwatchDisplayTimeMax));
                 // The target is centred on the sampled pixel by subtracting half its size.
-                spriteBatch.Draw(TargetTexture, TheDrawPositionOfWheel + ColourWheelSamplePosition - new Vector2(TargetTexture.Width / 2, TargetTexture.Height / 2), Color.White * ((float)ColourSwatchDisplayTime / (float)ColourSwatchDisplayTimeMax));
+                spriteBatch.Draw(TargetTexture, TheDrawPositionOfWheel + ColourWheelSamplePosition - new Vector2(TargetTexture.Width / 2, TargetTexture.Height / 2), Color.White * ((float)ColourSwatchDisplayTime / ColourSwatchDisplayTimeMax));
                 spriteBatch.End();
             }
             if (ControlsDisplayTime > 0) {
@@ -849,8 +848,8 @@ namespace Fractalus {
                     height += _SmallFontWithGamepad.LineSpacing;
                     Vector2 Bounds = _SmallFontWithGamepad.MeasureString(s);
                     Vector2 b = new Vector2((GraphicsDevice.Viewport.Width - Bounds.X) / 2, height);
-                    spriteBatch.DrawString(_SmallFontWithGamepad, s, new Vector2(b.X + 2, b.Y + 2), Color.Black * ((float)ControlsDisplayTime / (float)ControlsDisplayMaxTime));
-                    spriteBatch.DrawString(_SmallFontWithGamepad, s, b, Color.White * ((float)ControlsDisplayTime / (float)ControlsDisplayMaxTime));
+                    spriteBatch.DrawString(_SmallFontWithGamepad, s, new Vector2(b.X + 2, b.Y + 2), Color.Black * ((float)ControlsDisplayTime / ControlsDisplayMaxTime));
+                    spriteBatch.DrawString(_SmallFontWithGamepad, s, b, Color.White * ((float)ControlsDisplayTime / ControlsDisplayMaxTime));
                 }
                 spriteBatch.End();
             }
@@ -884,8 +883,8 @@ namespace Fractalus {
                     height += _SmallFontWithGamepad.LineSpacing;
                     Vector2 Bounds = _SmallFontWithGamepad.MeasureString(s);
                     Vector2 b = new Vector2((GraphicsDevice.Viewport.Width - Bounds.X) / 2, height);
-                    spriteBatch.DrawString(_SmallFontWithGamepad, s, new Vector2(b.X + 2, b.Y + 2), Color.Black * ((float)IntroTextDisplayTime / (float)IntroTextDisplayMaxTime));
-                    spriteBatch.DrawString(_SmallFontWithGamepad, s, b, Color.White * ((float)IntroTextDisplayTime / (float)IntroTextDisplayMaxTime));
+                    spriteBatch.DrawString(_SmallFontWithGamepad, s, new Vector2(b.X + 2, b.Y + 2), Color.Black * ((float)IntroTextDisplayTime / IntroTextDisplayMaxTime));
+                    spriteBatch.DrawString(_SmallFontWithGamepad, s, b, Color.White * ((float)IntroTextDisplayTime / IntroTextDisplayMaxTime));
                 }
                 spriteBatch.End();
             }
@@ -894,7 +893,7 @@ namespace Fractalus {
                 spriteBatch.Begin();
 
                 DrawShadowedString(spriteBatch, _SmallFontWithGamepad, "Use " + Program.GetButtonString(_SmallFontWithGamepad, ButtonSelectMusic) + "and " + Program.GetButtonString(_SmallFontWithGamepad, ButtonDeSelectMusic) + "to navigate forward and back", new Vector2(MusicSelectionIndent, bufferTexture.Height / 6), 1f);
-                DrawShadowedString(spriteBatch, _SmallFontWithGamepad, "and " + Program.GetButtonString(_SmallFontWithGamepad, ButtonChooseMusicTrigger) + " to play music.", new Vector2(MusicSelectionIndent, (float)(bufferTexture.Height / 6 + _SmallFontWithGamepad.LineSpacing + 5)), 1f);
+                DrawShadowedString(spriteBatch, _SmallFontWithGamepad, "and " + Program.GetButtonString(_SmallFontWithGamepad, ButtonChooseMusicTrigger) + " to play music.", new Vector2(MusicSelectionIndent, bufferTexture.Height / 6 + _SmallFontWithGamepad.LineSpacing + 5), 1f);
 
                 _MediaLibraries.Draw(spriteBatch, _SmallMenuFont, new Vector2(MusicSelectionIndent + ChoosingMusicPos.X, bufferTexture.Height / 2), ChoosingMusicPos.Y);
 
