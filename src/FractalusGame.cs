@@ -360,7 +360,7 @@ namespace Fractalus {
             // All four gamepads are polled and their inputs add up, so two pads pushing the same
             // way move twice as fast. PreviousGamePadState is indexed by the same PlayerIndex,
             // which keeps edge detection separate for each pad.
-            for (PlayerIndex i = PlayerIndex.One; (int)i <= 3; i++) { //for each gamepad
+            for (PlayerIndex i = PlayerIndex.One; i <= PlayerIndex.Four; i++) { //for each gamepad
                 GamePadState gamePadState = GamePad.GetState(i, GamePadDeadZone.Circular);
                 float ZoomInValue = ButtonZoomIn == Buttons.LeftTrigger ? gamePadState.Triggers.Left : gamePadState.Triggers.Right;
                 float ZoomOutValue = ButtonZoomOut == Buttons.LeftTrigger ? gamePadState.Triggers.Left : gamePadState.Triggers.Right;
@@ -430,9 +430,7 @@ namespace Fractalus {
                         if (MandelBrot) {
                             MandelBrot = false;
                         } else {
-                            // The gamepad path resets zoom to 3 when going back to Mandelbrot. The
-                            // keyboard F path relies on InitialZoom holding the same value.
-                            zoom = 3.0f;
+                            zoom = InitialZoom;
                             MandelBrot = true;
                         }
                     }
