@@ -47,14 +47,14 @@ namespace Fractalus
             {
                 // Maps pixel coordinates to clip space with the origin at the top left and Y
                 // pointing down, matching SpriteBatch coordinates.
-                Matrix ScreenTranslation = Matrix.CreateOrthographicOffCenter(0, game.GraphicsDevice.Viewport.Width, game.GraphicsDevice.Viewport.Height, 0, 0, 1);
+                Matrix ScreenProjection = Matrix.CreateOrthographicOffCenter(0, game.GraphicsDevice.Viewport.Width, game.GraphicsDevice.Viewport.Height, 0, 0, 1);
                 // Shifts by half a pixel so texel centres line up with pixel centres under the
                 // Direct3D 9 rules that XNA uses.
                 Matrix HalfPixelOffset = Matrix.CreateTranslation(-0.5f, -0.5f, 0);
 
                 // The offset is applied first and the projection second; with a row-vector Matrix
                 // the left operand runs first.
-                MatrixTransform = HalfPixelOffset * ScreenTranslation;
+                MatrixTransform = HalfPixelOffset * ScreenProjection;
             }
 
             _ShaderEffectMatrix = MatrixTransform;

@@ -235,17 +235,17 @@ namespace Fractalus {
                                     }).Cast<INarrowingSelection>();
                                 }),                                
                                 new NarrowingSelection<MediaLibrary>(ML, (MediaLibrary MediaA) => { return "Playlists"; }, (MediaLibrary MediaA) => {
-                                    return MediaA.Playlists.Select((Playlist Alb) => {
-                                        return new NarrowingSelection<Playlist>(Alb, (Playlist Albu) => { return Albu.Name; }, (Playlist Albu) => {
-                                            return Albu.Songs.Select((Song S) => {
+                                    return MediaA.Playlists.Select((Playlist PL) => {
+                                        return new NarrowingSelection<Playlist>(PL, (Playlist PList) => { return PList.Name; }, (Playlist PList) => {
+                                            return PList.Songs.Select((Song S) => {
                                                 return new NarrowingSelection<Song>(S, (Song Son) => { return Son.Name; }, (Song Son) => { return new List<INarrowingSelection>(); });
                                             }).Cast<INarrowingSelection>();
                                         });
                                     }).Cast<INarrowingSelection>();
                                 }),                                
                                 new NarrowingSelection<MediaLibrary>(ML, (MediaLibrary MediaA) => { return "Songs"; }, (MediaLibrary MediaA) => {
-                                    return MediaA.Songs.Select((Song Alb) => {
-                                        return new NarrowingSelection<Song>(Alb, (Song Albu) => { return Albu.Name; }, (Song Albu) => {
+                                    return MediaA.Songs.Select((Song S) => {
+                                        return new NarrowingSelection<Song>(S, (Song Son) => { return Son.Name; }, (Song Son) => {
                                             return new List<INarrowingSelection>();
                                         });
                                     }).Cast<INarrowingSelection>();
@@ -283,8 +283,8 @@ namespace Fractalus {
             int Width = bufferTexture.Width;
             int Height = bufferTexture.Height;
             Matrix full_projection = Matrix.CreateOrthographicOffCenter(0, Width, Height, 0, 0, 1);
-            Matrix full_projection2 = Matrix.CreateTranslation(AdjustPixel.X, AdjustPixel.Y, 0);
-            fractalJuliaRenderer = new EffectRenderer(this, "FractalJulia", spriteBatch, BlendState.Opaque, SamplerState.AnisotropicClamp, full_projection2 * full_projection);
+            Matrix half_pixel_offset = Matrix.CreateTranslation(AdjustPixel.X, AdjustPixel.Y, 0);
+            fractalJuliaRenderer = new EffectRenderer(this, "FractalJulia", spriteBatch, BlendState.Opaque, SamplerState.AnisotropicClamp, half_pixel_offset * full_projection);
             fractalJuliaRenderer.SetSourceTexture(blankTexture);
             fractalJuliaRenderer.LoadContent(Content);
             fractalJuliaRenderer.GetParameter("ZPower").SetValue(Power);
@@ -293,7 +293,7 @@ namespace Fractalus {
             fractalJuliaRenderer.GetParameter("ColourScale").SetValue(FractalColourScale);
             fractalJuliaRenderer.DefineOutputs(bufferTexture);
 
-            fractalMandelBrotRenderer = new EffectRenderer(this, "FractalMandelBrot", spriteBatch, BlendState.Opaque, SamplerState.AnisotropicClamp, full_projection2 * full_projection);
+            fractalMandelBrotRenderer = new EffectRenderer(this, "FractalMandelBrot", spriteBatch, BlendState.Opaque, SamplerState.AnisotropicClamp, half_pixel_offset * full_projection);
             fractalMandelBrotRenderer.SetSourceTexture(blankTexture);
             fractalMandelBrotRenderer.LoadContent(Content);
             fractalMandelBrotRenderer.GetParameter("ZPower").SetValue(Power);
@@ -356,7 +356,7 @@ namespace Fractalus {
             
             // The pan step grows with the log of the zoom, so panning stays usable at every zoom.
             // At zoom 3 the step is about 0.0139, and at the minimum zoom it is about 0.0000004.
-            float panby2 = 0.01f * (float)Math.Log(zoom + 1);
+            float panStep = 0.01f * (float)Math.Log(zoom + 1);
             // All four gamepads are polled and their inputs add up, so two pads pushing the same
             // way move twice as fast. PreviousGamePadState is indexed by the same PlayerIndex,
             // which keeps edge detection separate for each pad.
@@ -375,22 +375,22 @@ namespace Fractalus {
                     TextOffset = 0;
                 }
                 if (gamePadState.IsButtonDown(ButtonPanDown )) { 
-                    pan -= new Vector2(0, panby2);
+                    pan -= new Vector2(0, panStep);
                 }
                 if (gamePadState.IsButtonDown(ButtonPanUp )) {
-                    pan += new Vector2(0, panby2);
+                    pan += new Vector2(0, panStep);
                 }
                 if (gamePadState.IsButtonDown(ButtonPanLeft )) {
-                    pan += new Vector2(panby2, 0);
+                    pan += new Vector2(panStep, 0);
                 }
                 if (gamePadState.IsButtonDown(ButtonPanRight )) {
-                    pan -= new Vector2(panby2, 0);
+                    pan -= new Vector2(panStep, 0);
                 }
                 // The pan stick shares the left stick with C coordinate editing, colour scaling,
                 // music choosing and text scrolling. It only pans when none of those modes is
                 // active.
                 if (IntroTextDisplayTime != int.MaxValue && ControlsDisplayTime != int.MaxValue && !gamePadState.IsButtonDown(ButtonCCoord) && !ChoosingMusic && !gamePadState.IsButtonDown(ButtonRedColourScale) && !gamePadState.IsButtonDown(ButtonGreenColourScale) && !gamePadState.IsButtonDown(ButtonBlueColourScale)) {
-                    pan += PanStickValue * new Vector2(-panby2, panby2);
+                    pan += PanStickValue * new Vector2(-panStep, panStep);
                 }
                 // While the intro or controls text is pinned open, the left stick scrolls that
                 // text instead of panning. TextOffset is reset to 0 whenever Start reopens the
@@ -472,23 +472,23 @@ namespace Fractalus {
                                 MediaPlayer.Play(ML.Songs);
                             }
                         } else if (SelectionToPlay.SelectionObject is Playlist) {
-                            Playlist ML = (SelectionToPlay.SelectionObject as Playlist);
-                            if (ML.Songs.Count != 0) {
-                                MediaPlayer.Play(ML.Songs);
+                            Playlist PL = (SelectionToPlay.SelectionObject as Playlist);
+                            if (PL.Songs.Count != 0) {
+                                MediaPlayer.Play(PL.Songs);
                             }
                         } else if (SelectionToPlay.SelectionObject is Artist) {
-                            Artist ML = (SelectionToPlay.SelectionObject as Artist);
-                            if (ML.Songs.Count != 0) {
-                                MediaPlayer.Play(ML.Songs);
+                            Artist Art = (SelectionToPlay.SelectionObject as Artist);
+                            if (Art.Songs.Count != 0) {
+                                MediaPlayer.Play(Art.Songs);
                             }
                         } else if (SelectionToPlay.SelectionObject is Album) {
-                            Album ML = (SelectionToPlay.SelectionObject as Album);
-                            if (ML.Songs.Count != 0) {
-                                MediaPlayer.Play(ML.Songs);
+                            Album Alb = (SelectionToPlay.SelectionObject as Album);
+                            if (Alb.Songs.Count != 0) {
+                                MediaPlayer.Play(Alb.Songs);
                             }
                         } else if (SelectionToPlay.SelectionObject is Song) {
-                            Song ML = (SelectionToPlay.SelectionObject as Song);
-                            MediaPlayer.Play(ML);
+                            Song S = (SelectionToPlay.SelectionObject as Song);
+                            MediaPlayer.Play(S);
                         }
                     } else {
                         // Opening the chooser always starts from the root, with no selection and
@@ -562,16 +562,16 @@ namespace Fractalus {
             // the chooser, so panning is suppressed in both cases.
             if (!CurrentKeyState.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.C) && !ChoosingMusic) {
                 if (CurrentKeyState.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.Up)) {
-                    pan += new Vector2(0, panby2);
+                    pan += new Vector2(0, panStep);
                 }
                 if (CurrentKeyState.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.Down)) {
-                    pan -= new Vector2(0, panby2);
+                    pan -= new Vector2(0, panStep);
                 }
                 if (CurrentKeyState.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.Left)) {
-                    pan += new Vector2(panby2, 0);
+                    pan += new Vector2(panStep, 0);
                 }
                 if (CurrentKeyState.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.Right)) {
-                    pan -= new Vector2(panby2, 0);
+                    pan -= new Vector2(panStep, 0);
                 }
             }
             if (CurrentKeyState.IsKeyDown(Microsoft.Xna.Framework.Input.Keys.W)) {
@@ -695,25 +695,25 @@ namespace Fractalus {
                         }
 
                     } else if (SelectionToPlay.SelectionObject is Playlist) {
-                        Playlist ML = (SelectionToPlay.SelectionObject as Playlist);
-                        if (ML.Songs.Count != 0) {
-                            MediaPlayer.Play(ML.Songs);
+                        Playlist PL = (SelectionToPlay.SelectionObject as Playlist);
+                        if (PL.Songs.Count != 0) {
+                            MediaPlayer.Play(PL.Songs);
                         }
 
                     } else if (SelectionToPlay.SelectionObject is Artist) {
-                        Artist ML = (SelectionToPlay.SelectionObject as Artist);
-                        if (ML.Songs.Count != 0) {
-                            MediaPlayer.Play(ML.Songs);
+                        Artist Art = (SelectionToPlay.SelectionObject as Artist);
+                        if (Art.Songs.Count != 0) {
+                            MediaPlayer.Play(Art.Songs);
                         }
 
                     } else if (SelectionToPlay.SelectionObject is Album) {
-                        Album ML = (SelectionToPlay.SelectionObject as Album);
-                        if (ML.Songs.Count != 0) {
-                            MediaPlayer.Play(ML.Songs);
+                        Album Alb = (SelectionToPlay.SelectionObject as Album);
+                        if (Alb.Songs.Count != 0) {
+                            MediaPlayer.Play(Alb.Songs);
                         }
                     } else if (SelectionToPlay.SelectionObject is Song) {
-                        Song ML = (SelectionToPlay.SelectionObject as Song);
-                        MediaPlayer.Play(ML);
+                        Song S = (SelectionToPlay.SelectionObject as Song);
+                        MediaPlayer.Play(S);
                     }
                     
                 } else {
@@ -755,14 +755,14 @@ namespace Fractalus {
                 }
                 // Align masked area to the right
                 if (-ChoosingMusicPos.X > _MediaLibraries.SelectedItems.Select((INarrowingSelection CS) => { return CS.Dimensions(_SmallMenuFont).X; }).Aggregate((float a, float n) => a + n)) {
-                    INarrowingSelection LTBC = _MediaLibraries.SelectedItems.Last();
-                    if (LTBC.Children != null) {
-                        int SelectionIndex = Math.Min(LTBC.Children.Count() - 1, Math.Max((int)(-ChoosingMusicPos.Y / _SmallMenuFont.LineSpacing + 0.5f), 0));
+                    INarrowingSelection LastSelected = _MediaLibraries.SelectedItems.Last();
+                    if (LastSelected.Children != null) {
+                        int SelectionIndex = Math.Min(LastSelected.Children.Count() - 1, Math.Max((int)(-ChoosingMusicPos.Y / _SmallMenuFont.LineSpacing + 0.5f), 0));
                         // An empty child list would make First() throw, so this check guards the
                         // selection.
-                        if (LTBC.Children.Count() > 0) {
-                            LTBC.SelectedChild = LTBC.Children.Skip(SelectionIndex).First();
-                            LTBC.Children.Skip(SelectionIndex).First().Selected = true;
+                        if (LastSelected.Children.Count() > 0) {
+                            LastSelected.SelectedChild = LastSelected.Children.Skip(SelectionIndex).First();
+                            LastSelected.Children.Skip(SelectionIndex).First().Selected = true;
                             ChoosingMusicPos.Y = 0f;
                         }
                     }
@@ -835,12 +835,12 @@ namespace Fractalus {
                 };
 
                 Vector2 HeaderBounds = _MenuFont.MeasureString(Header);
-                Vector2 HeadBou = new Vector2((GraphicsDevice.Viewport.Width - HeaderBounds.X) / 2, GraphicsDevice.Viewport.TitleSafeArea.Top + TextOffset);
+                Vector2 HeaderPosition = new Vector2((GraphicsDevice.Viewport.Width - HeaderBounds.X) / 2, GraphicsDevice.Viewport.TitleSafeArea.Top + TextOffset);
                 
                 spriteBatch.Begin();
-                spriteBatch.DrawString(_MenuFont, Header, new Vector2(HeadBou.X, HeadBou.Y), Color.Black);
-                spriteBatch.DrawString(_MenuFont, Header, HeadBou, Color.White);
-                float height = HeadBou.Y + _MenuFont.LineSpacing / 2;
+                spriteBatch.DrawString(_MenuFont, Header, new Vector2(HeaderPosition.X, HeaderPosition.Y), Color.Black);
+                spriteBatch.DrawString(_MenuFont, Header, HeaderPosition, Color.White);
+                float height = HeaderPosition.Y + _MenuFont.LineSpacing / 2;
                 
                 foreach (string s in ControlsToDisplayArray) {
                     height += _SmallFontWithGamepad.LineSpacing;
@@ -870,12 +870,12 @@ namespace Fractalus {
                 };
 
                 Vector2 HeaderBounds = _MenuFont.MeasureString(Header);
-                Vector2 HeadBou = new Vector2((GraphicsDevice.Viewport.Width - HeaderBounds.X) / 2, GraphicsDevice.Viewport.TitleSafeArea.Top + TextOffset);
+                Vector2 HeaderPosition = new Vector2((GraphicsDevice.Viewport.Width - HeaderBounds.X) / 2, GraphicsDevice.Viewport.TitleSafeArea.Top + TextOffset);
 
                 spriteBatch.Begin();
-                spriteBatch.DrawString(_MenuFont, Header, new Vector2(HeadBou.X, HeadBou.Y), Color.Black);
-                spriteBatch.DrawString(_MenuFont, Header, HeadBou, Color.White);
-                float height = HeadBou.Y + _MenuFont.LineSpacing / 2;
+                spriteBatch.DrawString(_MenuFont, Header, new Vector2(HeaderPosition.X, HeaderPosition.Y), Color.Black);
+                spriteBatch.DrawString(_MenuFont, Header, HeaderPosition, Color.White);
+                float height = HeaderPosition.Y + _MenuFont.LineSpacing / 2;
 
                 foreach (string s in ControlsToDisplayArray) {
                     height += _SmallFontWithGamepad.LineSpacing;
