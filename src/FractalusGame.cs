@@ -430,7 +430,6 @@ namespace Fractalus {
                         if (MandelBrot) {
                             MandelBrot = false;
                         } else {
-                            zoom = InitialZoom;
                             MandelBrot = true;
                         }
                     }
